@@ -15,16 +15,16 @@ namespace InstallUtil {
         static void Main(string[] args) {
             bool uninstall = false;
             Dictionary<string, string> parameters = new Dictionary<string, string>();
+            List<string> contextArgs = new List<string>();
             for(int i = 0; i < args.Length - 1; i++) {
                 int separator = args[i].IndexOf('=');
                 if(args[i] == "/u")
                     uninstall = true;
-                else if(args[i].StartsWith("/") && separator > 1)
+                else if(args[i].StartsWith("/") && separator > 1) {
                     parameters[args[i].Substring(1, separator - 1)] = args[i].Substring(separator + 1);
+                    contextArgs.Add(args[i].Substring(1));
+                }
             }
-            List<string> contextArgs = new List<string>();
-            foreach(KeyValuePair<string, string> parameter in parameters)
-                contextArgs.Add(parameter.Key + "=" + parameter.Value);
             Assembly assembly = Assembly.LoadFrom(Path.GetFullPath(args[args.Length - 1]));
             foreach(Type type in assembly.GetExportedTypes()) {
                 RunInstallerAttribute runInstaller = (RunInstallerAttribute)Attribute.GetCustomAttribute(type, typeof(RunInstallerAttribute));
