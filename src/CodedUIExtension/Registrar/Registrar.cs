@@ -97,11 +97,12 @@ namespace CodedUIExtension.Registrar {
             return result.ToArray();
         }
         /// <summary>
-        /// Presence of the version's root key counts as installed; the key is not closed here.
+        /// Presence of the version's root key counts as installed.
         /// </summary>
         bool IsRequiredVSInstalled(VSVersion vsVersion) {
             RegistryKey vsRootKey = GetVSLocalMachineRegistryKey(vsVersion);
             if(vsRootKey != null) {
+                vsRootKey.Close();
                 Logger.LogVSFound(vsVersion.ToString());
                 return true;
             }
@@ -186,6 +187,7 @@ namespace CodedUIExtension.Registrar {
             if(vsRootKey != null) {
                 AddExtensionKeyToRegistry(vsRootKey, assemblyPath);
                 UpdateVSCache(vsVersion, vsRootKey);
+                vsRootKey.Close();
                 Logger.LogRegisteringForVSSuccess(vsVersion.ToString());
                 return true;
             }
@@ -211,13 +213,16 @@ namespace CodedUIExtension.Registrar {
             if(vsRootKey != null) {
                 RemoveExtensionKeyFromRegistry(vsRootKey);
                 UpdateVSCache(vsVersion, vsRootKey);
+                vsRootKey.Close();
             }
         }
         void RemoveExtensionKeyFromRegistry(RegistryKey vsRootKey) {
             // Checked first because DeleteSubKey throws when the key is missing.
             RegistryKey ExtensionKey = vsRootKey.OpenSubKey(ExtensionSubkeyPath);
-            if(ExtensionKey != null)
+            if(ExtensionKey != null) {
+                ExtensionKey.Close();
                 vsRootKey.DeleteSubKey(ExtensionSubkeyPath);
+            }
         }
         void RemoveFromExtensionPackagesFolder(VSVersion vsVersion) {
             string extensionPackagesFolder = GetExtensionPackagesFolder(vsVersion);
@@ -261,12 +266,18 @@ namespace CodedUIExtension.Registrar {
                 base.Uninstall(savedState);
                 VSVersion[] allPossibleVersions = GetAllPossibleVSVersions();
                 // Every possible version is cleaned, not just installed ones, since the
-                // environments set may have changed since install.
+                // environments set may have changed since install; each version is tried in
+                // its own try so one failure does not skip the others.
                 foreach(VSVersion vsVersion in allPossibleVersions) {
-                    if((int)vsVersion >= (int)VSVersion.VS2017)
-                        RemoveFromExtensionPackagesFolder(vsVersion);
-                    else RemoveFromLocalMachine(vsVersion);
-                    UninstallFromGAC(vsVersion);
+                    try {
+                        if((int)vsVersion >= (int)VSVersion.VS2017)
+                            RemoveFromExtensionPackagesFolder(vsVersion);
+                        else RemoveFromLocalMachine(vsVersion);
+                        UninstallFromGAC(vsVersion);
+                    }
+                    catch(Exception e) {
+                        Logger.LogUnhandledException(e.Message);
+                    }
                 }
             }
             catch(Exception e) {
