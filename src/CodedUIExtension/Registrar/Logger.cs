@@ -18,8 +18,8 @@ namespace CodedUIExtension.Registrar {
         /// method name is logged.
         /// </summary>
         string GetProcName () {
-            StackFrame holaFrame = new StackTrace(0).GetFrame(2);
-            return holaFrame.GetMethod().Name;
+            StackFrame callerFrame = new StackTrace(0).GetFrame(2);
+            return callerFrame.GetMethod().Name;
         }
         void LogMessage(string message) {
             if(context != null && context.IsParameterTrue("LogtoConsole"))
