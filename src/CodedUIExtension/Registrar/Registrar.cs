@@ -49,8 +49,7 @@ namespace CodedUIExtension.Registrar {
         }
         string GetExtensionAssemblyName(VSVersion vsVersion) {
             // For example VS2019 gives "DevExpress.CodedUIExtension.VS16.v23.2".
-            string vsVersionString = ".VS" + ((int)vsVersion).ToString();
-            return "DevExpress.CodedUIExtension" + vsVersionString + ".v23.2";
+            return "DevExpress.CodedUIExtension.VS" + (int)vsVersion + ".v23.2";
         }
         /// <summary>
         /// Probes four install subfolders in order and returns the first existing file, or null
@@ -82,7 +81,7 @@ namespace CodedUIExtension.Registrar {
         RegistryKey GetVSLocalMachineRegistryKey(VSVersion vsVersion) {
             // Opened writable because registration writes under this key; a null result is treated
             // as the version not being installed.
-            string vsRootKeyPath = string.Format(@"Software\{0}Microsoft\VisualStudio\{1}.0", RegistrySubFolderFor64BitOS, ((int)vsVersion).ToString());
+            string vsRootKeyPath = string.Format(@"Software\{0}Microsoft\VisualStudio\{1}.0", RegistrySubFolderFor64BitOS, (int)vsVersion);
             return Microsoft.Win32.Registry.LocalMachine.OpenSubKey(vsRootKeyPath, true);
         }
         VSVersion[] GetAllPossibleVSVersions() {
@@ -90,8 +89,7 @@ namespace CodedUIExtension.Registrar {
         }
         VSVersion[] GetInstalledVSVersions() {
             List<VSVersion> result = new List<VSVersion>();
-            VSVersion[] possibleVsVersions = GetAllPossibleVSVersions();
-            foreach(VSVersion item in possibleVsVersions)
+            foreach(VSVersion item in GetAllPossibleVSVersions())
                 if(IsRequiredVSInstalled(item))
                     result.Add(item);
             return result.ToArray();
@@ -127,9 +125,8 @@ namespace CodedUIExtension.Registrar {
         /// environment is used.
         /// </summary>
         FileVersionInfo GetCurrentExtensionVersion() {
-            VSVersion[] allPossbileVsVersions = GetAllPossibleVSVersions();
             string extensionAssemblyPath = null;
-            foreach(VSVersion possibleVSVersion in allPossbileVsVersions) {
+            foreach(VSVersion possibleVSVersion in GetAllPossibleVSVersions()) {
                 extensionAssemblyPath = GetExtensionAssemblyPath(possibleVSVersion);
                 if(extensionAssemblyPath != null)
                     break;
@@ -161,7 +158,7 @@ namespace CodedUIExtension.Registrar {
             string extensionAssemblyPath = GetExtensionAssemblyPath(vsVersion);
             if(extensionAssemblyPath != null) {
                 // From VS2017 on, extensions are found by folder instead of the registry.
-                if((int)vsVersion >= (int)VSVersion.VS2017)
+                if(vsVersion >= VSVersion.VS2017)
                     return RegisterInExtensionPackagesFolder(vsVersion, extensionAssemblyPath);
                 else return RegisterInLocalMachine(vsVersion, extensionAssemblyPath);
             } else Logger.LogAssemblyNotFound(GetExtensionFileName(vsVersion));
@@ -264,13 +261,12 @@ namespace CodedUIExtension.Registrar {
         public override void Uninstall(System.Collections.IDictionary savedState) {
             try {
                 base.Uninstall(savedState);
-                VSVersion[] allPossibleVersions = GetAllPossibleVSVersions();
                 // Every possible version is cleaned, not just installed ones, since the
                 // environments set may have changed since install; each version is tried in
                 // its own try so one failure does not skip the others.
-                foreach(VSVersion vsVersion in allPossibleVersions) {
+                foreach(VSVersion vsVersion in GetAllPossibleVSVersions()) {
                     try {
-                        if((int)vsVersion >= (int)VSVersion.VS2017)
+                        if(vsVersion >= VSVersion.VS2017)
                             RemoveFromExtensionPackagesFolder(vsVersion);
                         else RemoveFromLocalMachine(vsVersion);
                         UninstallFromGAC(vsVersion);
