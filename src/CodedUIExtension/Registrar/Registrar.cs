@@ -215,9 +215,9 @@ namespace CodedUIExtension.Registrar {
         }
         void RemoveExtensionKeyFromRegistry(RegistryKey vsRootKey) {
             // Checked first because DeleteSubKey throws when the key is missing.
-            RegistryKey ExtensionKey = vsRootKey.OpenSubKey(ExtensionSubkeyPath);
-            if(ExtensionKey != null) {
-                ExtensionKey.Close();
+            RegistryKey extensionKey = vsRootKey.OpenSubKey(ExtensionSubkeyPath);
+            if(extensionKey != null) {
+                extensionKey.Close();
                 vsRootKey.DeleteSubKey(ExtensionSubkeyPath);
             }
         }
